@@ -1,0 +1,122 @@
+/*
+ * One test a job, through the program's own code. Before each test Store's and ConfigSound's paths
+ * point at a new temporary folder, so the real files are never touched; the runner takes the tests
+ * one at a time (-parallel none), since those paths are static.
+ */
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public sealed class PickerTests : IDisposable {
+    const string State = "{\"electron-persisted-atom-state\":{\"other\":1}}";
+    const string Config = "[desktop]\nnotifications-sound = \"default\"\nother = 1\n";
+    readonly string temp = Path.Combine(Path.GetTempPath(), "SoundPickerTests-" + Guid.NewGuid().ToString("N"));
+    readonly string wav;
+
+    public PickerTests() {
+        Store.Home = Path.Combine(temp, "home");
+        Store.State = Path.Combine(temp, "state.json");
+        Store.Sounds = Path.Combine(temp, "sounds");
+        ConfigSound.PathName = Path.Combine(temp, "config.toml");
+        Directory.CreateDirectory(temp);
+        File.WriteAllText(Store.State, State);
+        File.WriteAllText(ConfigSound.PathName, Config);
+        wav = Path.Combine(temp, "tone.wav");
+        Wave.Tone(wav, new[] { 440.0, 660, 880 });
+    }
+
+    public void Dispose() { Directory.Delete(temp, true); }
+
+    static T[] All<T>(Control form) { return form.Controls.OfType<T>().ToArray(); }
+    static string Status(Picker picker) { return All<Label>(picker).Last().Text; }
+
+    [Fact]
+    public void SelfTestAndConfigCheckPass() {
+        var output = Path.Combine(temp, "out");
+        Tests.Run(output);
+        ConfigChecks.Run(output);
+        Assert.DoesNotContain(File.ReadAllLines(Path.Combine(output, "self-test.txt")), line => !line.StartsWith("PASS") && !line.StartsWith("NOT TESTED"));
+        Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(output, "config-check.txt")));
+    }
+
+    [Fact]
+    public void ImportCheckDecodesMp3() {
+        var output = Path.Combine(temp, "out");
+        ImportChecks.Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tone.mp3"), output);
+        Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(output, "import-check.txt")));
+    }
+
+    [Fact]
+    public void PickerImportsTrimsAppliesAndRestores() {
+        using (var picker = new Picker()) {
+            picker.Import(wav);
+            var choice = (Choice)All<ListBox>(picker)[0].SelectedItem;
+            Assert.Equal("custom", choice.Kind);
+            var trim = All<NumericUpDown>(picker);
+            Assert.Equal(.67m, trim[1].Value);
+            trim[0].Value = .1m; trim[1].Value = .3m;
+            picker.ApplyChoice();
+            Assert.Equal("Bunyi digunakan.", Status(picker));
+            Assert.Equal(choice.Name, Store.Current());
+            Assert.Equal(choice.Name, ConfigSound.Current());
+            Assert.Contains(choice.Name, All<Label>(picker)[1].Text);
+            Assert.Equal(.2, Wave.Read(Directory.GetFiles(Store.Sounds).Single()).Seconds, 3);
+            picker.Restore();
+            Assert.Equal("Bunyi sebelum ini dipulihkan.", Status(picker));
+            Assert.Equal(State, File.ReadAllText(Store.State));
+            Assert.Equal(Config, File.ReadAllText(ConfigSound.PathName));
+        }
+    }
+
+    [Fact]
+    public void PickerReportsBadTrimAndMissingFiles() {
+        using (var picker = new Picker()) {
+            picker.Restore();
+            Assert.Equal("Tiada backup untuk dipulihkan.", Status(picker));
+            picker.Import(wav);
+            var trim = All<NumericUpDown>(picker);
+            trim[0].Value = .5m; trim[1].Value = .2m;
+            picker.ApplyChoice();
+            Assert.Equal("Pilih petikan 0-30 saat yang sah.", Status(picker));
+            Assert.Equal(State, File.ReadAllText(Store.State));
+            Assert.Equal(Config, File.ReadAllText(ConfigSound.PathName));
+            Assert.False(Directory.Exists(Store.Sounds));
+            File.Delete(Store.State); File.Delete(ConfigSound.PathName);
+            picker.ApplyChoice();
+            Assert.Equal("Fail setting Codex tidak ditemui.", Status(picker));
+        }
+    }
+
+    [Fact]
+    public void PickerPreviewsCustomAndRefusesNone() {
+        using (var picker = new Picker()) {
+            picker.Import(wav);
+            picker.Preview();
+            Assert.Equal("Sedang dimainkan.", Status(picker));
+            All<ListBox>(picker)[0].SelectedIndex = 2;
+            picker.Preview();
+            Assert.Equal("Tiada fail bunyi untuk None di sini.", Status(picker));
+        }
+    }
+
+    [Fact]
+    public void RenameTrimsAndRefusesEmptyName() {
+        SoundNames.Set(wav, "  Owl  ");
+        Assert.Equal("Owl", SoundNames.Get(wav, "tone"));
+        Assert.Throws<IOException>(() => SoundNames.Set(wav, " "));
+        Assert.Equal("Owl", SoundNames.Get(wav, "tone"));
+    }
+
+    [Fact]
+    public void RenderWritesPng() {
+        var png = Path.Combine(temp, "picker.png");
+        using (var picker = new Picker()) {
+            picker.Show();
+            picker.Render(png);
+            using (var image = Image.FromFile(png)) Assert.Equal(picker.ClientSize, image.Size);
+        }
+    }
+}
