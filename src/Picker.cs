@@ -122,7 +122,8 @@ internal sealed class Picker : Form {
             if (choice.Kind == "custom") player = new SoundPlayer(new MemoryStream(Wave.Clip(choice.File, (double)start.Value, (double)end.Value)));
             else if (choice.Kind == "default") player = new SoundPlayer(CodexAssets.FileFor("codex-notification.wav"));
             else throw new IOException("Tiada fail bunyi untuk " + choice.Name + " di sini.");
-            player.Play();
+            // Load reads the file now, so a missing one is reported here, not on the player thread.
+            player.Load(); player.Play();
         });
     }
 

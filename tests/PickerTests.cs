@@ -4,6 +4,7 @@
  * one at a time (-parallel none), since those paths are static.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -111,12 +112,16 @@ public sealed class PickerTests : IDisposable {
     }
 
     [Fact]
-    public void RenderWritesPng() {
+    public void StartRendersPickerToPng() {
         var png = Path.Combine(temp, "picker.png");
-        using (var picker = new Picker()) {
-            picker.Show();
-            picker.Render(png);
-            using (var image = Image.FromFile(png)) Assert.Equal(picker.ClientSize, image.Size);
+        var start = new ProcessStartInfo("mono", "SoundPicker.exe --render \"" + png + "\"") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+        // The program's default paths lie under HOME, so the real files stay untouched.
+        start.EnvironmentVariables["HOME"] = temp;
+        using (var process = Process.Start(start)) Assert.True(process.WaitForExit(60000));
+        using (var image = new Bitmap(png)) {
+            Assert.Equal(new Size(560, 470), image.Size);
+            // The Apply button's fill shows that the child controls are in the picture.
+            Assert.Equal(Color.FromArgb(124, 58, 237), image.GetPixel(395, 398));
         }
     }
 }
