@@ -56,7 +56,7 @@ internal sealed class Picker : Form {
             using (var dialog = new OpenFileDialog { Filter = "Audio (*.mp3;*.wav)|*.mp3;*.wav", Title = "Pilih bunyi" })
                 if (dialog.ShowDialog(this) == DialogResult.OK) Import(dialog.FileName);
         };
-        rename.Click += (_, __) => Run("Nama disimpan.", () => {
+        rename.Click += (_, __) => Run(null, () => {
             var choice = Custom();
             var text = SoundNames.Ask(this, SoundNames.Get(choice.File, choice.Name));
             if (text == null) return;
@@ -64,6 +64,7 @@ internal sealed class Picker : Form {
             choice.Name = SoundNames.Get(choice.File, choice.Name);
             // Setting the item again makes the list redraw its text.
             list.Items[list.SelectedIndex] = choice;
+            status.Text = "Nama disimpan.";
         });
         preview.Click += (_, __) => Preview();
         apply.Click += (_, __) => ApplyChoice();

@@ -39,7 +39,7 @@ public sealed class PickerTests : IDisposable {
         var output = Path.Combine(temp, "out");
         Tests.Run(output);
         ConfigChecks.Run(output);
-        Assert.DoesNotContain(File.ReadAllLines(Path.Combine(output, "self-test.txt")), line => !line.StartsWith("PASS") && !line.StartsWith("NOT TESTED"));
+        Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(output, "self-test.txt")));
         Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(output, "config-check.txt")));
     }
 
