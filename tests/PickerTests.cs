@@ -48,6 +48,8 @@ public sealed class PickerTests : IDisposable {
         var output = Path.Combine(temp, "out");
         ImportChecks.Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tone.mp3"), output);
         Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(output, "import-check.txt")));
+        // The tone lasts 1.2 s; the decoder adds at most a frame or two of padding.
+        Assert.Equal(1.2, Wave.Read(Directory.GetFiles(Path.Combine(output, "isolated-library", "library")).Single()).Seconds, 1);
     }
 
     [Fact]
