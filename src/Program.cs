@@ -173,12 +173,18 @@ internal static class Store {
         var temp = State + ".noti-" + Guid.NewGuid().ToString("N");
         // UTF8Encoding(false) writes the file without a byte-order mark.
         File.WriteAllText(temp, Json.Serialize(root), new UTF8Encoding(false));
-        // This is the second guard: if the assistant started or the file changed since it was
-        // read, the swap is abandoned.
-        if (Running() || Hash(File.ReadAllBytes(State)) != Hash(before)) throw new IOException("Codex atau setting berubah semasa semakan. Apply dibatalkan; cuba semula.");
-        // The previous state file is kept as state-<stamp>.json, sharing its stamp with the
-        // selection backup above.
-        File.Replace(temp, State, Path.Combine(dir, "state-" + stamp + ".json"));
+        try {
+            // This is the second guard: if the assistant started or the file changed since it was
+            // read, the swap is abandoned.
+            if (Running() || Hash(File.ReadAllBytes(State)) != Hash(before)) throw new IOException("Codex atau setting berubah semasa semakan. Apply dibatalkan; cuba semula.");
+            // The previous state file is kept as state-<stamp>.json, sharing its stamp with the
+            // selection backup above.
+            File.Replace(temp, State, Path.Combine(dir, "state-" + stamp + ".json"));
+        } catch {
+            // An abandoned or failed swap deletes the temp file, so none is left beside State.
+            File.Delete(temp);
+            throw;
+        }
         var verify = Read();
         var verifyAtoms = Atoms(verify);
         object applied;

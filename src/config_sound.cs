@@ -88,9 +88,11 @@ static class ConfigSound {
   string staging=PathName+".noti-"+Guid.NewGuid().ToString("N");File.WriteAllText(staging,next,new System.Text.UTF8Encoding(false));
   // This is checked again just before the swap, so an app launch or an outside edit since the read
   // aborts the change.
-  if(Store.Running()||Store.Hash(File.ReadAllBytes(PathName))!=Store.Hash(original))throw new IOException("Codex/config berubah; Apply dibatalkan.");
+  try{if(Store.Running()||Store.Hash(File.ReadAllBytes(PathName))!=Store.Hash(original))throw new IOException("Codex/config berubah; Apply dibatalkan.");
   // File.Replace keeps the replaced config as a timestamped .toml backup.
-  File.Replace(staging,PathName,Path.Combine(root,"config-"+stamp+".toml"));
+  File.Replace(staging,PathName,Path.Combine(root,"config-"+stamp+".toml"));}
+  // An abandoned or failed swap deletes the staging file, so none is left beside the config.
+  catch{File.Delete(staging);throw;}
   var after=Read(File.ReadAllText(PathName));var expected=restore??new SoundBackup{Exists=true,Value=value};
   // Values are compared through their JSON serialisation, so table contents are compared by value.
   if(after.Exists!=expected.Exists||(after.Exists&&Store.Json.Serialize(after.Value)!=Store.Json.Serialize(expected.Value)))throw new IOException("Config belum dapat disahkan.");}
