@@ -82,10 +82,10 @@ internal static class Store {
 
     public static string ResolveSounds() {
         var codex = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Codex");
-        var wsl = Path.Combine(codex, "web", "Codex");
+        var web = Path.Combine(codex, "web", "Codex");
         // Uses the nested web folder when it exists, otherwise the base folder; either way the
         // result ends in notification-sounds.
-        return Path.Combine(Directory.Exists(wsl) ? wsl : codex, "notification-sounds");
+        return Path.Combine(Directory.Exists(web) ? web : codex, "notification-sounds");
     }
 
     /// <summary>
