@@ -493,8 +493,8 @@ internal static class SoundNames {
     public static string ResolveLabel(string name) {
         var path = Path.Combine(Store.Home, "renamed-labels.json");
         if (!File.Exists(path)) return name;
-        var list = Store.Json.Deserialize<Dictionary<string,string>>(File.ReadAllText(path));
-        string value; return list.TryGetValue(name, out value) ? value : name;
+        var labels = Store.Json.Deserialize<Dictionary<string,string>>(File.ReadAllText(path));
+        string value; return labels.TryGetValue(name, out value) ? value : name;
     }
     /// <summary>
     /// Returns the raw text, or null on cancel. Length and character checks happen later in Set.

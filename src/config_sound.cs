@@ -82,15 +82,15 @@ static class ConfigSound {
   string origText=new System.Text.UTF8Encoding(false).GetString(original);if(origText.Length>0&&origText[0]=='\uFEFF')origText=origText.Substring(1);
   // The GUID keeps two backups made in the same tick from overwriting each other.
   var before=Read(origText);var next=Rewrite(origText,value,restore);string stamp=DateTime.Now.ToString("yyyyMMdd-HHmmss-ffff")+"-"+Guid.NewGuid().ToString("N");
-  string root=Path.Combine(Store.Home,"backups");Directory.CreateDirectory(root);
+  string backups=Path.Combine(Store.Home,"backups");Directory.CreateDirectory(backups);
   // The prior state is saved first so that a later restore can put it back.
-  File.WriteAllText(Path.Combine(root,"config-selection-"+stamp+".json"),Store.Json.Serialize(before));
+  File.WriteAllText(Path.Combine(backups,"config-selection-"+stamp+".json"),Store.Json.Serialize(before));
   string staging=PathName+".noti-"+Guid.NewGuid().ToString("N");File.WriteAllText(staging,next,new System.Text.UTF8Encoding(false));
   // This is checked again just before the swap, so an app launch or an outside edit since the read
   // aborts the change.
   try{if(Store.Running()||Store.Hash(File.ReadAllBytes(PathName))!=Store.Hash(original))throw new IOException("Codex/config berubah; Apply dibatalkan.");
   // File.Replace keeps the replaced config as a timestamped .toml backup.
-  File.Replace(staging,PathName,Path.Combine(root,"config-"+stamp+".toml"));}
+  File.Replace(staging,PathName,Path.Combine(backups,"config-"+stamp+".toml"));}
   // An abandoned or failed swap deletes the staging file, so none is left beside the config.
   catch{File.Delete(staging);throw;}
   var after=Read(File.ReadAllText(PathName));var expected=restore??new SoundBackup{Exists=true,Value=value};
