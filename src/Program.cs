@@ -185,8 +185,7 @@ internal static class Store {
             File.Delete(temp);
             throw;
         }
-        var verify = Read();
-        var verifyAtoms = Atoms(verify);
+        var verifyAtoms = Atoms(Read());
         object applied;
         bool has = verifyAtoms.TryGetValue("notifications-sound", out applied);
         if (restore != null && !restore.Exists) {
@@ -340,8 +339,7 @@ internal static class Tests {
         Store.TestProcessCheck = () => false;
         Store.Apply("classic", null);
         Check(Store.Current() == "classic", "Classic did not persist");
-        var fixtureAfter = Store.Read();
-        Check(((Dictionary<string, object>)fixtureAfter["unrelated"])["retain"].ToString() == "yes", "Unrelated setting lost");
+        Check(((Dictionary<string, object>)Store.Read()["unrelated"])["retain"].ToString() == "yes", "Unrelated setting lost");
         // The backup from the "classic" apply recorded the key as absent. Applying it removes the
         // key, so Current reports "Default".
         var backup = Store.LatestBackup(); var saved = Store.Json.Deserialize<SoundBackup>(File.ReadAllText(backup));
